@@ -280,7 +280,7 @@ namespace megasync.Client
             
             return card;
         }
-        private static string FormatId(string id) => string.Join(" ", id.Chunk(3).Select(c => new string(c)));
+        internal static string FormatId(string id) => string.Join(" ", id.Chunk(3).Select(c => new string(c)));
         private void UpdateDeviceStatus(string deviceId, string text, Brush? color = null)
         {
             if (!_deviceStatusTexts.TryGetValue(deviceId, out var label)) return;
