@@ -27,7 +27,7 @@ public partial class IncomingFileOfferWindow : Window
             size /= 1024;
             unit++;
         }
-        return unit == 0 ? $"{bytes} bytes" : $"{size:0.#} {units[unit]}";
+        return $"{size:0.#} {units[unit]}";
     }
 
     private void ChooseFolder_Click(object sender, RoutedEventArgs e)
