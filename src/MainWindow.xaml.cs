@@ -85,6 +85,7 @@ namespace megasync.Client
             if (UpdateBanner.Visibility == Visibility.Visible) return;
             
             var info = await UpdateChecker.CheckAsync(UpdateVersionCheckUrl, System.Threading.CancellationToken.None);
+            if (info == null) { MessageBox.Show(this, Loc.Instance["UpdateFailedMessage"], Loc.Instance["AppTitle"], MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             var current = Assembly.GetExecutingAssembly().GetName().Version;
             
             if (info != null && current != null && UpdateChecker.Normalize(info.Version) > UpdateChecker.Normalize(current))

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
@@ -24,9 +25,9 @@ public sealed class SyncSession
 
     private readonly Dictionary<string, TaskCompletionSource<bool?>> _pendingLookups = new();
     private readonly Dictionary<string, TaskCompletionSource<(bool Accepted, string Name)>> _pendingPairRequests = new();
-    private readonly Dictionary<string, (long FileSize, int TotalChunks, string FromId)> _pendingIncomingOffers = new();
-    private readonly Dictionary<string, (FileStream Stream, HashSet<int> ChunksReceived, int Total)> _activeIncomingTransfers = new();
-    private readonly Dictionary<string, string> _outgoingFilePaths = new();
+    private readonly ConcurrentDictionary<string, (long FileSize, int TotalChunks, string FromId)> _pendingIncomingOffers = new();
+    private readonly ConcurrentDictionary<string, (FileStream Stream, HashSet<int> ChunksReceived, int Total, string FromId)> _activeIncomingTransfers = new();
+    private readonly ConcurrentDictionary<string, string> _outgoingFilePaths = new();
 
     public SyncSession(DeviceIdentity identity, string relayUrl)
     {
@@ -68,6 +69,14 @@ public sealed class SyncSession
             }
 
             _client = null;
+            foreach (var (transferId, transfer) in _activeIncomingTransfers)
+            {
+                if (_activeIncomingTransfers.TryRemove(transferId, out _))
+                {
+                    transfer.Stream.Dispose();
+                    FileTransferCompleted?.Invoke(transfer.FromId, transferId, false);
+                }
+            }
             await Task.Delay(3000);
         }
     }
@@ -122,6 +131,10 @@ public sealed class SyncSession
                 break;
 
             case FileCompleteMessage complete:
+                if (_activeIncomingTransfers.TryRemove(complete.TransferId, out var incoming))
+                {
+                    incoming.Stream.Dispose();
+                }
                 FileTransferCompleted?.Invoke(complete.FromId, complete.TransferId, complete.Success);
                 break;
         }
@@ -222,7 +235,7 @@ public sealed class SyncSession
 
         if (!response.Accepted)
         {
-            _outgoingFilePaths.Remove(response.TransferId);
+            _outgoingFilePaths.TryRemove(response.TransferId, out _);
             FileTransferCompleted?.Invoke(response.FromId, response.TransferId, false);
             return;
         }
@@ -256,11 +269,12 @@ public sealed class SyncSession
                 FileTransferProgress?.Invoke(targetId, transferId, percent, true);
             }
 
-            _outgoingFilePaths.Remove(transferId);
+            _outgoingFilePaths.TryRemove(transferId, out _);
         }
         catch
         {
-            _outgoingFilePaths.Remove(transferId);
+            _outgoingFilePaths.TryRemove(transferId, out _);
+            _ = SendAsync(new FileCompleteMessage { FromId = _identity.Id, ToId = targetId, TransferId = transferId, Success = false });
             FileTransferCompleted?.Invoke(targetId, transferId, false);
         }
     }
@@ -272,7 +286,7 @@ public sealed class SyncSession
             return;
         }
 
-        _pendingIncomingOffers.Remove(transferId);
+        _pendingIncomingOffers.TryRemove(transferId, out _);
 
         FileStream stream;
         try
@@ -287,7 +301,7 @@ public sealed class SyncSession
             return;
         }
 
-        _activeIncomingTransfers[transferId] = (stream, new HashSet<int>(), offer.TotalChunks);
+        _activeIncomingTransfers[transferId] = (stream, new HashSet<int>(), offer.TotalChunks, offer.FromId);
 
         await SendAsync(new FileResponseMessage { FromId = _identity.Id, ToId = offer.FromId, TransferId = transferId, Accepted = true });
     }
@@ -299,7 +313,7 @@ public sealed class SyncSession
             return Task.CompletedTask;
         }
 
-        _pendingIncomingOffers.Remove(transferId);
+        _pendingIncomingOffers.TryRemove(transferId, out _);
         return SendAsync(new FileResponseMessage { FromId = _identity.Id, ToId = offer.FromId, TransferId = transferId, Accepted = false });
     }
 
@@ -327,7 +341,7 @@ public sealed class SyncSession
         catch
         {
             state.Stream.Dispose();
-            _activeIncomingTransfers.Remove(chunk.TransferId);
+            _activeIncomingTransfers.TryRemove(chunk.TransferId, out _);
             FileTransferCompleted?.Invoke(chunk.FromId, chunk.TransferId, false);
             return;
         }
@@ -337,7 +351,7 @@ public sealed class SyncSession
         if (state.ChunksReceived.Count >= state.Total)
         {
             state.Stream.Dispose();
-            _activeIncomingTransfers.Remove(chunk.TransferId);
+            _activeIncomingTransfers.TryRemove(chunk.TransferId, out _);
 
             _ = SendAsync(new FileCompleteMessage
             {

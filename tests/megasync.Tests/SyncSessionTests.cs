@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using megasync.Client;
 using megasync.Relay;
 using megasync.Shared;
+using megasync.Shared.Protocol;
 using Xunit;
 
 namespace megasync.Tests;
@@ -148,5 +150,33 @@ public sealed class SyncSessionTests : IDisposable
         var sentId = await a.Session.SendFileAsync(b.Identity.Id, WriteFile("report.pdf", 1000));
 
         Assert.Equal((b.Identity.Id, sentId, false), await result.Task.WaitAsync(Timeout));
+    }
+
+    [Fact]
+    public async Task UnfinishedIncomingFile_IsReleasedAndFails_WhenTheSenderFailsOrTheRelayDrops()
+    {
+        var (a, b) = await StartTwoDevicesAsync();
+        var savePath = Path.Combine(_dir, "received.bin");
+        var failed = new ConcurrentQueue<(string DeviceId, string TransferId)>();
+        b.Session.FileTransferCompleted += (deviceId, transferId, success) => { if (!success) failed.Enqueue((deviceId, transferId)); };
+
+        // The file to send is gone by the time its offer is accepted.
+        var source = WriteFile("moved.bin", 1000);
+        b.Session.IncomingFileOffer += (_, transferId, _, _, _) => { File.Delete(source); _ = b.Session.AcceptFileOfferAsync(transferId, savePath); };
+        var sentId = await a.Session.SendFileAsync(b.Identity.Id, source);
+        await Loopback.WaitUntil(() => failed.Contains((a.Identity.Id, sentId)));
+        using (new FileStream(savePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+
+        // The relay goes away after the offer is accepted, before any chunk arrives.
+        var peer = new SignalingClient();
+        var accepted = new TaskCompletionSource();
+        peer.MessageReceived += message => { if (message is FileResponseMessage { Accepted: true }) accepted.TrySetResult(); };
+        await peer.ConnectAsync(new Uri($"ws://localhost:{_port}/"));
+        await peer.SendAsync(new RegisterMessage { Id = "111222333", SecretHash = "peer" });
+        await peer.SendAsync(new FileOfferMessage { FromId = "111222333", ToId = b.Identity.Id, TransferId = "t2", FileName = "big.bin", FileSize = 60000, TotalChunks = 2 });
+        await accepted.Task.WaitAsync(Timeout);
+        _relay.Dispose();
+        await Loopback.WaitUntil(() => failed.Contains(("111222333", "t2")));
+        using (new FileStream(savePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
     }
 }
