@@ -88,7 +88,7 @@ namespace megasync.Client
             if (info == null) { MessageBox.Show(this, Loc.Instance["UpdateFailedMessage"], Loc.Instance["AppTitle"], MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             var current = Assembly.GetExecutingAssembly().GetName().Version;
             
-            if (info != null && current != null && UpdateChecker.Normalize(info.Version) > UpdateChecker.Normalize(current))
+            if (current != null && UpdateChecker.Normalize(info.Version) > UpdateChecker.Normalize(current))
             {
                 _pendingUpdateUrl = info.DownloadUrl;
                 UpdateBannerText.Text = string.Format(Loc.Instance["UpdateAvailableTemplate"], info.Version);
